@@ -1,0 +1,13 @@
+using System.Text.Json.Serialization;
+
+namespace Braritro.Feed.Client.Messages;
+
+public enum LoginResults
+{
+    Success,
+    InvalidCredentials,
+    AuthServerConnectionError,
+    NotAllowed,
+    Locked,
+    Unused
+}
