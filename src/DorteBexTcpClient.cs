@@ -141,7 +141,7 @@ namespace Braritro.Feed.Client
                 {
                     if (command is LoginResultMessage loginResult)
                     {
-                        if (loginResult.Result == LoginResults.Ok)
+                        if (loginResult.Result == LoginResults.Success)
                         {
                             invalidConnectsCount = 0;
                             if (connection is not null)
