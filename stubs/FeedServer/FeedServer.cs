@@ -148,8 +148,8 @@ namespace Braritro.Feed.Stubs
             var now = DateTime.UtcNow;
             var data = MessagesParser.CreateTickChunkTemplate(code);
             var fields = data.AsSpan(data.Length - 24);
-            BinaryPrimitives.WriteInt64LittleEndian(fields, BitConverter.DoubleToInt64Bits(bid));
-            BinaryPrimitives.WriteInt64LittleEndian(fields.Slice(8), BitConverter.DoubleToInt64Bits(ask));
+            BinaryPrimitives.WriteDoubleLittleEndian(fields, bid);
+            BinaryPrimitives.WriteDoubleLittleEndian(fields.Slice(8), ask);
             BinaryPrimitives.WriteInt64LittleEndian(fields.Slice(16), (now - DateTime.UnixEpoch).Ticks * 100);
             var chunk = new ClientConnectionChunk(data);
             chunk.SetTime(now);

@@ -141,12 +141,7 @@ namespace Braritro.Feed.Client.Tests
 
             public void Connected() => events.Add("Connected");
 
-            public void Tick(TickMessage tick)
-            {
-                var copy = new TickMessage();
-                copy.Initialize(tick.Code, tick.Bid, tick.Ask, tick.StampNs);
-                ticks.Add(copy);
-            }
+            public void Tick(TickMessage tick) => ticks.Add(tick);
 
             public void Error(string message) => events.Add(message);
 

@@ -29,7 +29,7 @@ namespace Braritro.Feed.Client.Tests
         public void TickChunkParsesIntoBidAskAndTime_ZeroPriceAsNull()
         {
             var data = MessagesParser.CreateTickChunkTemplate("EURUSD");
-            BinaryPrimitives.WriteInt64LittleEndian(data.AsSpan(data.Length - 24), BitConverter.DoubleToInt64Bits(1.0841));
+            BinaryPrimitives.WriteDoubleLittleEndian(data.AsSpan(data.Length - 24), 1.0841);
             BinaryPrimitives.WriteInt64LittleEndian(data.AsSpan(data.Length - 8), 123456789L);
 
             var tick = Assert.IsType<TickMessage>(Assert.Single(Parse(data)));

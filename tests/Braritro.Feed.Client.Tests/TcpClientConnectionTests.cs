@@ -1,0 +1,62 @@
+using System.Buffers.Binary;
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using Braritro.Feed.Client.Messages;
+using Xunit;
+
+namespace Braritro.Feed.Client.Tests
+{
+    public class TcpClientConnectionTests : IClientConnectionEventsReceiver
+    {
+        private readonly BlockingCollection<Message> received = new BlockingCollection<Message>();
+
+        public void Received(ClientConnection sender, IReadOnlyList<Message> messages)
+        {
+            foreach (var message in messages) received.Add(message);
+        }
+
+        public void Disconnected(ClientConnection sender)
+        {
+        }
+
+        [Fact]
+        public async Task FlushedTicksLargerThanOnePacketAllArriveInOrder()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using var client = new TcpClientConnection();
+            Assert.True(await client.ConnectAsync("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, this, CancellationToken.None));
+            using var server = new TcpClientConnection(await listener.AcceptTcpClientAsync(), "127.0.0.1");
+            listener.Stop();
+
+            for (var i = 1; i <= 2000; i++)
+            {
+                var data = MessagesParser.CreateTickChunkTemplate("EURUSD");
+                BinaryPrimitives.WriteDoubleLittleEndian(data.AsSpan(data.Length - 24), i);
+                server.AddTickToFlush(new ClientConnectionChunk(data));
+            }
+            server.FlushTickComplete();
+
+            for (var i = 1; i <= 2000; i++)
+            {
+                Assert.True(received.TryTake(out var message, 5000));
+                Assert.Equal(i, ((TickMessage)message).Bid);
+            }
+        }
+
+        [Fact]
+        public void AuthorizedLoginAndBrokerCodeAreSetOnlyOnce()
+        {
+            using var connection = new TcpClientConnection();
+            connection.Authorized = true;
+            connection.Authorized = false;
+            connection.Login = "first@example.com";
+            connection.Login = "second@example.com";
+            connection.BrokerCode = "DEMO";
+            connection.BrokerCode = "OTHER";
+
+            Assert.Equal((true, "first@example.com", "DEMO"), (connection.Authorized, connection.Login, connection.BrokerCode));
+        }
+    }
+}
