@@ -1,4 +1,3 @@
-using Braritro.Feed.Client;
 using Braritro.Feed.Client.Dto;
 using Braritro.Feed.Client.Messages;
 

@@ -178,9 +178,10 @@ namespace Braritro.Feed.Stubs
         {
             httpListener.Close();
             tcpListener.Stop();
-            var connections = Connections(x => true);
+            ClientConnection[] connections;
             lock (subscriptions)
             {
+                connections = subscriptions.Keys.ToArray();
                 subscriptions.Clear();
             }
             foreach (var connection in connections)
