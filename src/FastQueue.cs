@@ -25,8 +25,8 @@ namespace Braritro.Feed.Client
             {
                 if (disposed) return;
                 writebuffer.Add(item);
+                waitEvent.Set();
             }
-            waitEvent.Set();
         }
 
         public void Push(T[] items, int itemsCount)
@@ -35,8 +35,8 @@ namespace Braritro.Feed.Client
             {
                 if (disposed) return;
                 writebuffer.AddRange(items.AsSpan(0, itemsCount));
+                waitEvent.Set();
             }
-            waitEvent.Set();
         }
 
         public bool TryTake(int millisecondsTimeout, [NotNullWhen(true)] out List<T>? items)

@@ -15,7 +15,7 @@ namespace Braritro.Feed.Client
             Buffer = new byte[bufferSize];
         }
 
-        public byte[] Buffer { get; }
+        public byte[] Buffer { get; private set; }
 
         public void BeginCreate(ClientConnectionChunk[] chunks, int count)
         {
@@ -34,6 +34,10 @@ namespace Braritro.Feed.Client
 
                 if (chunkLen == 4)
                 {
+                    if (length > 0)
+                    {
+                        break;
+                    }
                     FastBitConverter.WriteInt(Buffer, 0, 0);
                     length = 0;
                     offset = 4;
@@ -42,12 +46,16 @@ namespace Braritro.Feed.Client
                 }
                 else
                 {
-                    if (offset + chunkLen > Buffer.Length)
+                    if (offset + chunkLen > Buffer.Length && length > 0)
                     {
                         break;
                     }
                     else
                     {
+                        if (offset + chunkLen > Buffer.Length)
+                        {
+                            Buffer = new byte[offset + chunkLen];
+                        }
                         Array.Copy(chunks[currentChunk].Data, 0, Buffer, offset, chunkLen);
                         length += chunkLen;
                         offset += chunkLen;

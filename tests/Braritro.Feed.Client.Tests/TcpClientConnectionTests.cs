@@ -7,9 +7,22 @@ using Xunit;
 
 namespace Braritro.Feed.Client.Tests
 {
-    public class TcpClientConnectionTests : IClientConnectionEventsReceiver
+    public class TcpClientConnectionTests : IClientConnectionEventsReceiver, IDisposable
     {
         private readonly BlockingCollection<Message> received = new BlockingCollection<Message>();
+        private readonly TcpClientConnection client = new TcpClientConnection();
+
+        public void Dispose() => client.Dispose();
+
+        private async Task<TcpClientConnection> ConnectServerAsync()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Assert.True(await client.ConnectAsync("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, this, CancellationToken.None));
+            var server = new TcpClientConnection(await listener.AcceptTcpClientAsync(), "127.0.0.1");
+            listener.Stop();
+            return server;
+        }
 
         public void Received(ClientConnection sender, IReadOnlyList<Message> messages)
         {
@@ -23,12 +36,7 @@ namespace Braritro.Feed.Client.Tests
         [Fact]
         public async Task FlushedTicksLargerThanOnePacketAllArriveInOrder()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            using var client = new TcpClientConnection();
-            Assert.True(await client.ConnectAsync("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, this, CancellationToken.None));
-            using var server = new TcpClientConnection(await listener.AcceptTcpClientAsync(), "127.0.0.1");
-            listener.Stop();
+            using var server = await ConnectServerAsync();
 
             for (var i = 1; i <= 2000; i++)
             {
@@ -43,6 +51,22 @@ namespace Braritro.Feed.Client.Tests
                 Assert.True(received.TryTake(out var message, 5000));
                 Assert.Equal(i, ((TickMessage)message).Bid);
             }
+        }
+
+        [Fact]
+        public async Task AChunkLargerThanTheEncoderBufferAndATickFlushedBeforeTheFinalChunkArrive()
+        {
+            using var server = await ConnectServerAsync();
+            var codes = Enumerable.Range(0, 4000).Select(i => $"CODE{i:D4}").ToList();
+            server.Send(MessagesParser.CreateSubscribeChunk(new SubscribeMessage(codes, false)));
+            Assert.True(received.TryTake(out var subscribe, 5000));
+            Assert.Equal(codes, ((SubscribeMessage)subscribe).Codes);
+
+            server.AddTickToFlush(new ClientConnectionChunk(MessagesParser.CreateTickChunkTemplate("EURUSD")));
+            server.AddTickToFlush(MessagesParser.CreateFinalChunk());
+            server.FlushTickComplete();
+            Assert.True(received.TryTake(out var tick, 5000));
+            Assert.Equal("EURUSD", ((TickMessage)tick).Code);
         }
 
         [Fact]
