@@ -1,5 +1,3 @@
-using Braritro.Shared;
-
 namespace Braritro.Feed.Client
 {
     public class ClientConnectionChunk

@@ -190,7 +190,7 @@ namespace Braritro.Feed.Client
                             {
                                 lastPingTime.Value = now;
                                 pingRequestId.Value = Id.Next16();
-                                connection?.Send(MessagesParser.CreatePingChunk(new PingMessage(pingRequestId.Value, pingMs.Value)));
+                                connection.Send(MessagesParser.CreatePingChunk(new PingMessage(pingRequestId.Value, pingMs.Value)));
                             }
                         }
                     }

@@ -1,5 +1,4 @@
 using System.Net.Sockets;
-using System.Threading.Tasks;
 using Braritro.Feed.Client.Messages;
 using Braritro.Shared;
 using Braritro.Shared.Storages.Details;
