@@ -79,7 +79,7 @@ public class MessagesParser
         byte[] chunk = new byte[4 + 1 + 8 + 8 + 8 + symbolBytes]; 
 
         FastBitConverter.WriteInt(chunk, 0, 1 + 8 + 8 + 8 + symbolBytes);
-        chunk[4] = 41;
+        chunk[4] = TickMessage.MessageTypeEx;
         Encoding.UTF8.GetBytes(code, 0, code.Length, chunk, 5);
 
         return chunk;
@@ -117,7 +117,7 @@ public class MessagesParser
 
                 // Type 41 is code, bid, ask and time; 25 is the type byte plus three 8-byte
                 // fields, so the remainder is the code length.
-                if (messageType == 41 && messageLength >= 25)
+                if (messageType == TickMessage.MessageTypeEx && messageLength >= 25)
                 {
                     int symbolnameBytes = messageLength - 25;
                     string symbolname = Encoding.UTF8.GetString(data, cursor + 1, symbolnameBytes);
@@ -139,7 +139,7 @@ public class MessagesParser
                         
                     output.Add(msg);
                 }
-                else if (messageType == 40 && messageLength >= 17)
+                else if (messageType == TickMessage.MessageType && messageLength >= 17)
                 {
                     int symbolnameBytes = messageLength - 17;
                     string symbolname = Encoding.UTF8.GetString(data, cursor + 1, symbolnameBytes);
@@ -158,17 +158,17 @@ public class MessagesParser
                         
                     output.Add(msg);
                 }
-                else if (messageType == 10)
+                else if (messageType == LoginMessage.MessageType)
                     JsonDeserialize<LoginMessage>(data, cursor + 1, messageLength - 1, output);
-                else if (messageType == 11)
+                else if (messageType == LoginResultMessage.MessageType)
                     JsonDeserialize<LoginResultMessage>(data, cursor + 1, messageLength - 1, output);
-                else if (messageType == 20)
+                else if (messageType == SubscribeMessage.MessageType)
                     JsonDeserialize<SubscribeMessage>(data, cursor + 1, messageLength - 1, output);
-                else if (messageType == 50)
+                else if (messageType == UnsubscribeMessage.MessageType)
                     JsonDeserialize<UnsubscribeMessage>(data, cursor + 1, messageLength - 1, output);
-                else if (messageType == 100)
+                else if (messageType == PingMessage.MessageType)
                     JsonDeserialize<PingMessage>(data, cursor + 1, messageLength - 1, output);
-                else if (messageType == 110)
+                else if (messageType == PongMessage.MessageType)
                     JsonDeserialize<PongMessage>(data, cursor + 1, messageLength - 1, output);
             }
             else break;
