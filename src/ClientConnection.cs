@@ -36,10 +36,10 @@ namespace Braritro.Feed.Client
         private object senderLocker;
         protected IClientConnectionEventsReceiver? receiver;
 
-        protected ClientConnection(string connectionId, string iPAddress)
+        protected ClientConnection(string connectionId, string ipAddress)
         {
             ConnectionId = connectionId;
-            IPAddress = iPAddress;
+            IPAddress = ipAddress;
             backgroundTasks = new TaskPool();
             lastReceiveTime = new ConcurrentVariable<DateTime>(DateTime.UtcNow);
             authorized = new ConcurrentVariable<bool>(false);
