@@ -7,9 +7,9 @@ namespace Braritro.Feed.Client.Dto;
 /// </summary>
 public class SymbolDto
 {
-    [JsonInclude]                public string Code { get; }
-    [JsonInclude]                public string Name { get; }
-    [JsonInclude]                public int Digits { get; }
+    [JsonInclude] public string Code { get; }
+    [JsonInclude] public string Name { get; }
+    [JsonInclude] public int Digits { get; }
     [JsonInclude] public int TickPoints { get; }
 
     public SymbolDto(string code, string name, int digits, int tickPoints)

@@ -7,8 +7,8 @@ namespace Braritro.Feed.Client.Dto;
 /// </summary>
 public class SymbolsGroupDto
 {
-    [JsonInclude]                 public string Code { get; }
-    [JsonInclude]              public string Name { get; }
+    [JsonInclude] public string Code { get; }
+    [JsonInclude] public string Name { get; }
     [JsonInclude] public IReadOnlyList<SymbolDto> Symbols { get; }
 
     public SymbolsGroupDto(string code, string name, IReadOnlyList<SymbolDto> symbols)
@@ -18,6 +18,7 @@ public class SymbolsGroupDto
         Symbols = symbols;
     }
 }
+
 /// <summary>
 /// Top-level list of instrument groups.
 /// </summary>
