@@ -24,12 +24,12 @@ namespace Braritro.Feed.Client.Tests
             return server;
         }
 
-        public void Received(ClientConnection sender, IReadOnlyList<Message> messages)
+        void IClientConnectionEventsReceiver.Received(ClientConnection sender, IReadOnlyList<Message> messages)
         {
             foreach (var message in messages) received.Add(message);
         }
 
-        public void Disconnected(ClientConnection sender)
+        void IClientConnectionEventsReceiver.Disconnected(ClientConnection sender)
         {
         }
 
